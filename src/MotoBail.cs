@@ -125,6 +125,50 @@ namespace EvteLor
         static float Flat(Vector3 v) { return Mathf.Sqrt(v.x * v.x + v.z * v.z); }
 
         /// <summary>
+        /// Keeps the last <see cref="Window"/> seconds of the ridden bike's velocity, so the exit can
+        /// tell a hit from the speed lost. A new bike starts a new history.
+        /// </summary>
+        public static void FixedTick()
+        {
+            var bike = RiddenBike(Player.Local);
+            if (bike != s_bike) Reset();
+            if (bike == null || bike.Rb == null) return;
+            s_bike = bike;
+
+            s_samples.Enqueue(new Sample { Time = Time.time, Vel = bike.Rb.velocity });
+            while (Time.time - s_samples.Peek().Time > Window) s_samples.Dequeue();
+            // Latched, because the plugin may clear its flag before the exit runs.
+            if (!s_forceBail && PackCrashPending(bike)) s_forceBail = true;
+        }
+
+        /// <summary>
+        /// Called as the local player leaves a vehicle, while still seated. For a crash off the bike
+        /// they sit on, the velocity to throw them with: the travel before the hit, with an upward
+        /// part kept between <see cref="MinFlingUp"/> and <see cref="MaxFlingUp"/>. Otherwise null.
+        /// </summary>
+        internal static Vector3? CrashFling(S1Vehicles.LandVehicle vehicle)
+        {
+            var bike = RiddenBike(Player.Local, false);
+            if (bike == null || bike != vehicle) return null;
+
+            // The history only speaks for the bike it was taken on.
+            if (bike != s_bike) Reset();
+            var now = bike.Rb != null ? bike.Rb.velocity : Vector3.zero;
+            var peak = Fastest(now, out float peakKmh);
+            float drop = peakKmh - Flat(now) * 3.6f;
+            bool crash = s_forceBail
+                || PackCrashPending(bike)
+                || Vector3.Dot(bike.transform.up, Vector3.up) <= TippedUpDot
+                || drop >= ImpactDropKmh;
+            Reset();
+            if (!crash) return null;
+
+            RagdollMod.Log.Msg($"Bike crash at {peakKmh:F0} km/h (lost {drop:F0} km/h): thrown off.");
+            peak.y = Mathf.Clamp(peak.y, MinFlingUp, MaxFlingUp);
+            return peak;
+        }
+
+        /// <summary>
         /// Clears the speed history and crash target so samples from one ride don't carry over into
         /// the next.
         /// </summary>

@@ -788,7 +788,7 @@ internal static class PlayerRagdoll
 
         var target = hips + Vector3.up * 0.3f;
         var dir = rot * Vector3.back;
-        float want = s_camDist;
+        float want = Math.Max(1.5f, RagdollMod.Cfg.CameraDistance.Value);
         var pmLayers = Movement;
         int mask = pmLayers != null ? pmLayers.GroundDetectionMask.value : Physics.DefaultRaycastLayers;
         // A 0.25 m sphere is swept from the aim point. The camera stops 0.1 m short of a hit,
