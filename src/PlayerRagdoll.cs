@@ -215,7 +215,7 @@ internal static class PlayerRagdoll
         var pm = Movement;
         var cam = Cam;
         var avatar = player.Avatar;
-        var ready = pm.Controller;
+        var controller = pm.Controller;
 
         // The view captured before anything was released, or the current one.
         var wasFirstPerson = s_startFirstPerson ?? IsFirstPersonNow(player);
@@ -253,7 +253,7 @@ internal static class PlayerRagdoll
         // Both movement and its controller are switched off so neither moves the player while the
         // body falls. Release turns them back on.
         pm.enabled = false;
-        ready.enabled = false;
+        controller.enabled = false;
 
         // The ragdoll's colliders are made solid and cleared from the player's own colliders
         // before any velocity is given.
@@ -263,7 +263,7 @@ internal static class PlayerRagdoll
 
         // This is the bottom of the controller's capsule in world space, its centre minus half the
         // height.
-        s_startFeet = ready.transform.TransformPoint(ready.center) - Vector3.up * ready.height * 0.5f;
+        s_startFeet = controller.transform.TransformPoint(controller.center) - Vector3.up * controller.height * 0.5f;
         // Seeds the water sweep, so the first fixed update tests from the body's own spot.
         s_lastHips = rd.RootRigidbody.position;
 
@@ -789,8 +789,8 @@ internal static class PlayerRagdoll
         var target = hips + Vector3.up * 0.3f;
         var dir = rot * Vector3.back;
         float want = Math.Max(1.5f, RagdollMod.Cfg.CameraDistance.Value);
-        var pmLayers = Movement;
-        int mask = pmLayers != null ? pmLayers.GroundDetectionMask.value : Physics.DefaultRaycastLayers;
+        var pm = Movement;
+        int mask = pm != null ? pm.GroundDetectionMask.value : Physics.DefaultRaycastLayers;
         // A 0.25 m sphere is swept from the aim point. The camera stops 0.1 m short of a hit,
         // never closer than 0.4 m.
         if (Physics.SphereCast(target, 0.25f, dir, out var hit, want, mask, QueryTriggerInteraction.Ignore))
@@ -819,10 +819,10 @@ internal static class PlayerRagdoll
             return;
         }
 
-        var ready = pm.Controller;
+        var controller = pm.Controller;
         // The resting spot is read before Release, because once the ragdoll is disabled the root
         // rigidbody no longer marks where the body lies.
-        var feetAt = ready.transform.position;
+        var feetAt = controller.transform.position;
         if (p.Avatar != null && p.Avatar.ActiveRagdoll != null && p.Avatar.ActiveRagdoll.RootRigidbody != null)
         {
             var hips = p.Avatar.ActiveRagdoll.RootRigidbody.position;
@@ -837,17 +837,17 @@ internal static class PlayerRagdoll
         if (at.HasValue) feetAt = at.Value;
 
         Release(p, pm, true);
-        var center = ready.center;
+        var center = controller.center;
         // The controller's transform is placed so the capsule bottom sits 5 cm above feetAt. With
         // center (0,1,0) and height 2 that is feetAt.y - 1 + 1 + 0.05, so the transform ends at
         // feetAt.y + 0.05.
-        var feet = new Vector3(feetAt.x - center.x, feetAt.y - center.y + ready.height * 0.5f + 0.05f, feetAt.z - center.z);
+        var feet = new Vector3(feetAt.x - center.x, feetAt.y - center.y + controller.height * 0.5f + 0.05f, feetAt.z - center.z);
         // A CharacterController overrides a transform position set while it is enabled, so it is
         // switched off for the move and then put back to whatever state Release left it in.
-        bool ready2 = ready.enabled;
-        ready.enabled = false;
-        ready.transform.position = feet;
-        ready.enabled = ready2;
+        bool wasEnabled = controller.enabled;
+        controller.enabled = false;
+        controller.transform.position = feet;
+        controller.enabled = wasEnabled;
         try { pm.Teleport(feetAt + Vector3.up * 0.05f, true); }
         catch (Exception e) { RagdollMod.Log.Warning("Teleport to body failed: " + e.Message); }
         // Release has already left first person, which reloads s_yaw from the camera, so the
