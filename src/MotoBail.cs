@@ -89,11 +89,11 @@ namespace EvteLor
                         : "Motorcycle_Pack crash state not found; bike crashes are detected from speed only.");
                 }
                 if (s_packStates == null) return false;
-                var buckets = s_packStates.GetValue(null) as System.Collections.IDictionary;
-                if (buckets == null) return false;
+                var states = s_packStates.GetValue(null) as System.Collections.IDictionary;
+                if (states == null) return false;
                 // The plugin's dictionary is keyed by the bike's Unity instance ID; a bike with no
                 // entry counts as no crash pending.
-                object st = buckets.Contains(bike.GetInstanceID()) ? buckets[bike.GetInstanceID()] : null;
+                object st = states.Contains(bike.GetInstanceID()) ? states[bike.GetInstanceID()] : null;
                 object policy = st?.GetType().GetField("Policy")?.GetValue(st);
                 var pending = policy?.GetType().GetProperty("CrashPending")?.GetValue(policy);
                 // Anything but a boxed true, including a missing field or property, is treated as
@@ -112,10 +112,10 @@ namespace EvteLor
         {
             var peak = current;
             // Flat ignores vertical speed, and 3.6 turns m/s into km/h: 10 m/s is 36 km/h.
-            kmh = MotoBail.Flat(current) * 3.6f;
+            kmh = Flat(current) * 3.6f;
             foreach (var s in s_samples)
             {
-                float k = MotoBail.Flat(s.Vel) * 3.6f;
+                float k = Flat(s.Vel) * 3.6f;
                 // Strict greater-than, so on a tie the current velocity is kept.
                 if (k > kmh) { kmh = k; peak = s.Vel; }
             }
