@@ -15,18 +15,17 @@ namespace MelonLoader
     public class MelonInfoAttribute : Attribute
     {
         public readonly Type SystemType;
-        public readonly string Name, Version, Author;
+        public readonly string Name, Author;
 
         public MelonInfoAttribute(Type type, string name, string version, string author)
         {
-            (SystemType, Name, Version, Author) = (type, name, version, author);
+            (SystemType, Name, Author) = (type, name, author);
         }
     }
 
     public abstract class MelonMod
     {
         public MelonLogger.Instance LoggerInstance { get; internal set; }
-        public HarmonyLib.Harmony HarmonyInstance { get; internal set; }
         public virtual void OnInitializeMelon() { }
         public virtual void OnUpdate() { }
         public virtual void OnFixedUpdate() { }
@@ -95,8 +94,7 @@ namespace MelonLoader
             var info = mod.GetCustomAttribute<MelonInfoAttribute>();
             s_mod = (MelonMod)Activator.CreateInstance(info.SystemType);
             s_mod.LoggerInstance = new MelonLogger.Instance(info.Name);
-            s_mod.HarmonyInstance = new HarmonyLib.Harmony(info.Author + "." + info.Name);
-            s_mod.HarmonyInstance.PatchAll(mod);
+            new HarmonyLib.Harmony(info.Author + "." + info.Name).PatchAll(mod);
             s_mod.OnInitializeMelon();
             return s_mod;
         }
